@@ -165,7 +165,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         // A locked country can only be met by a subscription server, so local profiles are
         // skipped.
         if (sameCountry && lockedCountry is not null) method = ConnectionMethod.Method2;
-        if ((method is ConnectionMethod.BothFast or ConnectionMethod.Method1) && quality.Country is "All" or "Local")
+        if ((method is ConnectionMethod.Auto or ConnectionMethod.Method1) && quality.Country is "All" or "Local")
         {
             await broker.EnsureAsync(ct);
             // Without a full scan only the best previously successful profile plus four fixed
@@ -180,13 +180,13 @@ public sealed class ConnectionManager : IAsyncDisposable
                 if (!full) budget.CancelAfter(TimeSpan.FromSeconds(60));
                 foreach (var id in ids) { try { Progress?.Invoke(new("Testing connections", done, ids.Length, 100.0 * done / Math.Max(1, ids.Length), false)); var r = await TestProfileAsync(id, budget.Token); tested.Add(r); Emit(r); done++; if (!full && Accepts(r)) break; } catch (OperationCanceledException) when (!ct.IsCancellationRequested) { break; } }
                 var method1 = Ranking.Order(tested).FirstOrDefault(Accepts);
-                // Falls through to subscription servers only for BothFast when no profile was
+                // Falls through to subscription servers only for Auto when no profile was
                 // accepted.
                 if (method1 is not null || method == ConnectionMethod.Method1) { Progress?.Invoke(new("Finished", done, ids.Length, 100, true)); return method1; }
             }
         }
-        if (method is not (ConnectionMethod.BothFast or ConnectionMethod.Method2)) return null;
-        return await scanner.FindAsync(async (source, token) => (await Subscriptions.RefreshSourceAsync(source, throwOnFailure: true, cancellation: token)).Nodes,
+        if (method is not (ConnectionMethod.Auto or ConnectionMethod.Method2)) return null;
+        return await scanner.FindAsync(async (source, token) => (await Subscriptions.RefreshSourceAsync(source, true, token)).Nodes,
             (source, nodes, token) => ScreenSourceAsync(source, nodes, token), async (node, token) => { var tested = await TestNodeAsync(node, token); Emit(tested); return tested; }, Accepts,
             value => Progress?.Invoke(value), excluded, ct);
     }
@@ -286,7 +286,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         try
         {
             await broker.SendAsync(new BrokerRequest("zapret", selected, id), ct);
-            var outcomes = await probes.RunAsync(selected, null, ct, accessRounds: 3);
+            var outcomes = await probes.RunAsync(selected, null, ct, rounds: 3);
             var metrics = LinkTests.ProfileMetrics(outcomes);
             // The display name is the one-based profile position padded to three digits, e.g. the
             // fifth profile becomes node 005.
@@ -305,17 +305,17 @@ public sealed class ConnectionManager : IAsyncDisposable
         LinkMetrics? metrics = null;
         try {
             session = await XraySession.StartAsync(node with { ConnectAddress = location.Ip }, baseDir, Path.Combine(store.Root, "runtime"), ct);
-            metrics = await links.PingAsync(session.Port, ct, accessRounds: 3);
+            metrics = await links.PingAsync(session.Port, ct, rounds: 3);
             if (!metrics.Online) return new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, [], DateTimeOffset.UtcNow, "Proxy request timed out", metrics, location.Code, location.Ip, "Complete");
             // 500 ms is a hard ceiling regardless of policy; a stricter MaxPing from the policy
             // applies on top of it.
             if (metrics.PingMs >= 500 || (quality.MaxPing is { } maxPing && metrics.PingMs > maxPing)) return new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, [], DateTimeOffset.UtcNow, "Connection delay exceeds the limit", metrics, location.Code, location.Ip, "Complete");
-            var outcomes = await probes.RunAsync(selected, session.Port, ct, accessRounds: 3, networkMatch: true);
+            var outcomes = await probes.RunAsync(selected, session.Port, ct, rounds: 3);
             if (!outcomes.All(o => o.Success)) return new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, outcomes, DateTimeOffset.UtcNow, "Selected apps did not pass", metrics, location.Code, location.Ip, "Complete");
             // Emits an intermediate result so the UI shows the node as passing while the slower
             // quality measurement runs.
             Emit(new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, outcomes, DateTimeOffset.UtcNow, null, metrics, location.Code, location.Ip, "Measuring quality"));
-            metrics = await links.QualityAsync(session.Port, metrics, ct, networkMatch: true);
+            metrics = await links.QualityAsync(session.Port, metrics, ct);
             return new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, outcomes, DateTimeOffset.UtcNow, null, metrics, location.Code, location.Ip, "Complete");
         } catch (OperationCanceledException) { throw; } catch (Exception e) { return new ScanResult(node.Id, name, ConnectionMethod.Method2, node.Source, node.Protocol, [], DateTimeOffset.UtcNow, FriendlyError(e), metrics, location.Code, location.Ip, "Complete"); } finally { session?.Dispose(); }
     }
@@ -367,7 +367,7 @@ public sealed class ConnectionManager : IAsyncDisposable
             // The address is resolved again, bypassing the cache, and must match the tested IP and
             // country exactly; otherwise the measured result no longer describes the server being
             // started.
-            var location = await countries.ResolveAsync(node.Host, ct, bypassCache: true, currentIp: result.ServerIp);
+            var location = await countries.ResolveAsync(node.Host, ct, force: true, preferredIp: result.ServerIp);
             if (!ConnectionRules.KnownForeignCountry(location.Code) || location.Ip is null || location.Ip != result.ServerIp || location.Code != result.CountryCode)
                 throw new InvalidOperationException("Server address changed. A fresh test is required.");
             activeXray = await XraySession.StartAsync(node with { ConnectAddress = location.Ip }, baseDir, Path.Combine(store.Root, "runtime"), ct);
@@ -428,9 +428,9 @@ public sealed class ConnectionManager : IAsyncDisposable
         // addresses were measured on the old network.
         if (network != currentNetwork) { network = currentNetwork; countries.Clear(); attempted.Clear(); ReloadHistory(); }
         // Cached results are retried first, each id at most once per recovery (attempted), limited
-        // to the user's requested method unless BothFast; each is tested afresh because the cached
+        // to the user's requested method unless Auto; each is tested afresh because the cached
         // metrics may be stale.
-        while (ConnectionRules.RecoveryCandidates(results.Values, quality, attempted, sameCountry ? lockedCountry : null).FirstOrDefault(r => requestedMethod == ConnectionMethod.BothFast || r.Method == requestedMethod) is { } saved)
+        while (ConnectionRules.RecoveryCandidates(results.Values, quality, attempted, sameCountry ? lockedCountry : null).FirstOrDefault(r => requestedMethod == ConnectionMethod.Auto || r.Method == requestedMethod) is { } saved)
         {
             attempted.Add(saved.Id);
             ScanResult fresh;
@@ -458,7 +458,7 @@ public sealed class ConnectionManager : IAsyncDisposable
                 // Linked only to the lifetime token, so Cancel can stop the refresh without
                 // stopping the loop.
                 operation = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                try { await Subscriptions.RefreshAsync(throwOnFailure: false, cancellation: operation.Token); }
+                try { await Subscriptions.RefreshAsync(false, operation.Token); }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
                 catch (Exception e) { Notice?.Invoke(FriendlyError(e)); }
                 finally { operation.Dispose(); operation = null; operationGate.Release(); }

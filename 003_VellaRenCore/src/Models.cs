@@ -2,6 +2,13 @@ using System.Collections.Concurrent;
 
 namespace VellaRen.Core;
 
+public enum ConnectionState { Idle, Scanning, Connecting, Connected, Recovering, Faulted }
+/// <summary>
+/// Auto tries the local profiles first and then the subscription servers.
+/// </summary>
+public enum ConnectionMethod { Auto, Method1, Method2 }
+public enum ResultSort { Quality, Ping, Jitter, Loss, Download, Upload }
+
 public sealed record ServerLocation(string Code,string? Ip);
 
 public static class ConnectionRules

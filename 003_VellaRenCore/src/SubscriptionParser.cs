@@ -41,5 +41,34 @@ public static partial class SubscriptionParser
     // occurrence.
     return content.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).Where(s=>!s.TrimStart().StartsWith('#')).Select(s=>ParseLine(s.Trim(),source)).GroupBy(n=>n.Id).Select(g=>g.First()).ToArray();
   }
+  /// <summary>
+  /// vmess, vless, trojan and ss links become nodes; any other scheme is kept as unsupported, and
+  /// a line that cannot be read becomes an invalid entry.
+  /// </summary>
+  public static Node ParseLine(string line,string source)
+  {
+    int s=line.IndexOf("://",StringComparison.Ordinal);if(s<1)return Invalid(line,source,"Unreadable configuration");
+    var protocol=line[..s].ToLowerInvariant();var id=Node.Hash(line);
+    // The name is the link's #fragment; vmess keeps it as "ps" inside the encoded JSON.
+    int f=line.IndexOf('#');var name=f<0?"":Uri.UnescapeDataString(line[(f+1)..]);
+    try
+    {
+      string host;int port;
+      if(protocol=="vmess")
+      {
+        var json=System.Text.Json.Nodes.JsonNode.Parse(Decode64(line[8..].Split('#')[0]))!;
+        host=json["add"]?.ToString()??"";port=int.Parse(json["port"]?.ToString()??"");name=json["ps"]?.ToString() is {Length:>0} ps?ps:name;
+      }
+      else if(protocol is "vless" or "trojan"){var uri=new Uri(line);host=uri.Host;port=uri.Port;}
+      else if(protocol=="ss"){var uri=ShadowsocksUri(line);host=uri.Host;port=uri.Port;}
+      else return new(id,name,protocol,"",0,source,line,"Unsupported protocol: "+protocol,null);
+      if(host.Length==0||port is<1 or>65535)return Invalid(line,source,"Invalid server address");
+      return new(id,name.Length>0?name:host,protocol,host,port,source,line);
+    }
+    catch(Exception e)when(e is FormatException or UriFormatException or System.Text.Json.JsonException or OverflowException or ArgumentException)
+    {
+      return Invalid(line,source,"Unreadable configuration");
+    }
+  }
   static Node Invalid(string raw,string source,string reason)=>new(Node.Hash(raw),"Invalid configuration","unknown","",0,source,raw,reason,null);
 }

@@ -18,6 +18,8 @@ public sealed class XrayBatch : IDisposable
     /// </summary>
     public IReadOnlyDictionary<string, int> Ports { get; }
 
+    public bool Running => lease.Running;
+
     private XrayBatch(ProcessLease lease, string directory, Dictionary<string, int> ports)
     {
         this.lease = lease;
