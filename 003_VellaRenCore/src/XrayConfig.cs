@@ -143,6 +143,6 @@ public static class XrayConfig
     /// <summary>
     /// Wraps each string as a JSON value so a sequence of strings becomes a JsonArray.
     /// </summary>
-    internal static JsonArray Strings(IEnumerable<string> strings) =>
+    public static JsonArray Strings(IEnumerable<string> strings) =>
         new(strings.Select(s => (JsonNode?)JsonValue.Create(s)).ToArray());
 }

@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using VellaRen.Broker;
+using VellaRen.Core;
+
+namespace VellaRen.Tests;
+
+public class BrokerTests
+{
+    [Fact]
+    public void PackageCheckAnswersReady()
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VellaRen.Broker.dll"));
+        info.ArgumentList.Add("--package-check");
+        using var process = Process.Start(info)!;
+        Assert.Equal("Network helper package ready", process.StandardOutput.ReadToEnd().Trim());
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    [Fact]
+    public async Task RuntimeAnswersPingStopAndFailuresAndKeepsServing()
+    {
+        using var runtime = new BrokerRuntime(null, null);
+        Assert.Equal(new BrokerResponse(true, "Ready", false), await runtime.HandleAsync(new("ping"), default));
+        // No engines ship with the repository, so starting one fails with its reason.
+        Assert.Equal(new BrokerResponse(false, "Missing engine: zapret/winws.exe"), await runtime.HandleAsync(new("zapret", ["youtube"], "general"), default));
+        Assert.False((await runtime.HandleAsync(new("restart"), default)).Success);
+        Assert.True((await runtime.HandleAsync(new("stop"), default)).Success);
+        Assert.True((await runtime.HandleAsync(new("ping"), default)).Success);
+    }
+
+    [Fact]
+    public async Task RelayForwardsListedNamesAndRefusesOthers()
+    {
+        using var upstream = new LocalHttp();
+        var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        probe.Dispose();
+        using var relay = new SelectedDnsRelay(["discord.com"], new Uri(upstream.Url("/dns-query")), port);
+        using var client = new UdpClient();
+        async Task<byte[]> Ask(string name)
+        {
+            var query = new List<byte> { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+            foreach (var label in name.Split('.')) { query.Add((byte)label.Length); query.AddRange(Encoding.ASCII.GetBytes(label)); }
+            query.AddRange([0, 0, 1, 0, 1]);
+            await client.SendAsync(query.ToArray(), new IPEndPoint(IPAddress.Loopback, port));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            return (await client.ReceiveAsync(timeout.Token)).Buffer;
+        }
+        var listed = await Ask("Media.Discord.com");
+        Assert.Equal((0x12, 0x34, 0, 1), (listed[0], listed[1], listed[3] & 15, listed[7]));
+        Assert.Equal([192, 0, 2, 5], listed[^4..]);
+        var other = await Ask("example.org");
+        Assert.Equal((5, 0), (other[3] & 15, other[7]));
+    }
+}
