@@ -53,12 +53,12 @@ public sealed class MainViewModel : Observable, IAsyncDisposable
     public ObservableCollection<ResultRow> VisibleResults { get; } = [];
     public MethodOption[] MethodOptions => [
         new(ConnectionMethod.Auto, Text["Auto"]),
-        new(ConnectionMethod.ModeA, Text["ModeA"]),
-        new(ConnectionMethod.ModeB, Text["ModeB"])];
+        new(ConnectionMethod.Method1, Text["ModeA"]),
+        new(ConnectionMethod.Method2, Text["ModeB"])];
     public MethodOption[] ResultMethodOptions => [
         new(ConnectionMethod.Auto, Text["All"]),
-        new(ConnectionMethod.ModeA, Text["ModeA"]),
-        new(ConnectionMethod.ModeB, Text["ModeB"])];
+        new(ConnectionMethod.Method1, Text["ModeA"]),
+        new(ConnectionMethod.Method2, Text["ModeB"])];
 
     public ConnectionMethod SelectedMethod {
         get => settings.Method;
@@ -75,7 +75,7 @@ public sealed class MainViewModel : Observable, IAsyncDisposable
     }
     public ConnectionState State => manager.State;
     public bool IsConnected => State == ConnectionState.Connected;
-    public bool Busy => localWork || State is ConnectionState.Connecting or ConnectionState.Scanning or ConnectionState.Testing;
+    public bool Busy => localWork || State is ConnectionState.Connecting or ConnectionState.Scanning;
     public bool CanEditSelection => !Busy && State != ConnectionState.Connected;
     public string StateLabel => Text[State.ToString()];
     public string StatusMessage {

@@ -10,7 +10,7 @@ public sealed class ResultRow : Observable
 {
     public ScanResult Result { get; private set; }
     public string Name => Result.Name;
-    public string MethodLabel => Localizer.Get()[Result.Method == ConnectionMethod.ExternalDns ? "ModeA" : "ModeB"];
+    public string MethodLabel => Localizer.Get()[Result.Method == ConnectionMethod.Method1 ? "ModeA" : "ModeB"];
 
     /// <summary>
     /// Null, NaN and infinity all render as "--"; 12.345 with " ms" gives "12.3 ms".
