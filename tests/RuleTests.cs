@@ -55,6 +55,15 @@ public class RuleTests
     }
 
     [Fact]
+    public async Task ShippedCountryDatabaseMapsBothFamilies()
+    {
+        var lookup = new CountryLookup(AppContext.BaseDirectory);
+        var found = await Task.WhenAll(new[] { "8.8.8.8", "77.88.8.8", "193.0.6.139", "2001:4860:4860::8888", "2a02:6b8::feed:ff", "127.0.0.1", "::1" }
+            .Select(ip => lookup.FindAsync(IPAddress.Parse(ip))));
+        Assert.Equal(["US", "RU", "NL", "US", "RU", "Unknown", "Unknown"], found);
+    }
+
+    [Fact]
     public void StoreSealsSecretsAndKeepsHistoryPerNetwork()
     {
         var folder = Temp.Folder();
