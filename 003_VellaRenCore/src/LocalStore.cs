@@ -16,6 +16,9 @@ public sealed class LocalStore
     /// </summary>
     public static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
+    private readonly object keyGate = new();
+    private byte[]? key;
+
     public string Root { get; }
 
     /// <summary>
@@ -70,13 +73,18 @@ public sealed class LocalStore
         WriteBytes(PathOf(name), data);
     }
 
+    // One key per store, made once even when several subscriptions are saved at the same time.
     private byte[] Key()
     {
-        var path = PathOf("store.key");
-        if (File.Exists(path) && File.ReadAllBytes(path) is { Length: 32 } key) return key;
-        key = RandomNumberGenerator.GetBytes(32);
-        WriteBytes(path, key);
-        return key;
+        lock (keyGate)
+        {
+            if (key is not null) return key;
+            var path = PathOf("store.key");
+            if (File.Exists(path) && File.ReadAllBytes(path) is { Length: 32 } saved) return key = saved;
+            key = RandomNumberGenerator.GetBytes(32);
+            WriteBytes(path, key);
+            return key;
+        }
     }
 
     private static string HistoryName(string network, string[] selected) =>
