@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -10,16 +9,8 @@ namespace VellaRen.Tests;
 public class BrokerTests
 {
     [Fact]
-    public void PackageCheckAnswersReady()
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VellaRen.Broker.dll"));
-        info.ArgumentList.Add("--package-check");
-        using var process = Process.Start(info)!;
-        Assert.Equal("Network helper package ready", process.StandardOutput.ReadToEnd().Trim());
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-    }
+    public void PackageCheckAnswersReady() =>
+        Assert.Equal(("Network helper package ready", 0), Temp.Run("VellaRen.Broker", "--package-check"));
 
     [Fact]
     public async Task RuntimeAnswersPingStopAndFailuresAndKeepsServing()

@@ -1,26 +1,14 @@
-using System.Diagnostics;
 using VellaRen.Core;
 
 namespace VellaRen.Tests;
 
 public class CheckProgramTests
 {
-    private static (string Output, int Code) Check(params string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VellaRen.Check.dll"));
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (output.Trim(), process.ExitCode);
-    }
-
     [Fact]
     public void BadCallAndUnknownServicePrintEmptyListAndExitTwo()
     {
-        Assert.Equal(("[]", 2), Check("--services"));
-        Assert.Equal(("[]", 2), Check("--services", "discord,nosuch"));
+        Assert.Equal(("[]", 2), Temp.Run("VellaRen.Check", "--services"));
+        Assert.Equal(("[]", 2), Temp.Run("VellaRen.Check", "--services", "discord,nosuch"));
     }
 
     [Fact]

@@ -40,7 +40,6 @@ internal sealed class BrokerRuntime : IDisposable
 
     public async Task RunAsync(CancellationToken ct)
     {
-        Directory.CreateDirectory(runtimeDir);
         // Whatever an earlier run left behind is undone before serving.
         tun.Restore();
         dns.Restore();
