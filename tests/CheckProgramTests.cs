@@ -5,9 +5,9 @@ namespace VellaRen.Tests;
 public class CheckProgramTests
 {
     [Fact]
-    public void BadCallAndUnknownServicePrintEmptyListAndExitTwo()
+    public void BadCallPrintsNothingAndUnknownServicePrintsEmptyListBothExitTwo()
     {
-        Assert.Equal(("[]", 2), Temp.Run("VellaRen.Check", "--services"));
+        Assert.Equal(("", 2), Temp.Run("VellaRen.Check", "--services"));
         Assert.Equal(("[]", 2), Temp.Run("VellaRen.Check", "--services", "discord,nosuch"));
     }
 

@@ -194,7 +194,7 @@ public sealed class LinkTests
         // The relay port comes from the last two bytes of the reply, but the host is always
         // loopback; the reply's bound address is ignored.
         var relay = new IPEndPoint(IPAddress.Loopback, BinaryPrimitives.ReadUInt16BigEndian(response.AsSpan(8)));
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
+        using var udp = new UdpClient(0, AddressFamily.InterNetwork);
         using var escape = CancellationTokenSource.CreateLinkedTokenSource(ct);
         escape.CancelAfter(TimeSpan.FromSeconds(4));
         var token = escape.Token;

@@ -11,7 +11,7 @@ static async Task<int> Run(string[] args)
 {
     try
     {
-        if (args.Length != 2 || (args[0] != "--services" && args[0] != "--audit")) throw new ArgumentException("Usage: --services ids | --audit ids");
+        if (args.Length != 2 || (args[0] != "--services" && args[0] != "--audit")) return 2;
         var ids = args[1].Split(',', StringSplitOptions.RemoveEmptyEntries);
         // Called before any work so that an unknown or malformed id throws here and ends the run
         // with exit code 2.
