@@ -1,6 +1,8 @@
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using VellaRen.Broker;
 using VellaRen.Core;
 
@@ -22,6 +24,34 @@ public class BrokerTests
         Assert.False((await runtime.HandleAsync(new("restart"), default)).Success);
         Assert.True((await runtime.HandleAsync(new("stop"), default)).Success);
         Assert.True((await runtime.HandleAsync(new("ping"), default)).Success);
+    }
+
+    [Fact]
+    public async Task ClientPingsAgainAfterTheHelperStopsAnswering()
+    {
+        var commands = new List<string>();
+        // Plays the helper for the given number of requests, then goes away.
+        async Task Serve(int requests)
+        {
+            for (var i = 0; i < requests; i++)
+            {
+                using var pipe = new NamedPipeServerStream("VellaRen.Broker.v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                using var reader = new StreamReader(pipe, leaveOpen: true);
+                using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+                commands.Add(JsonSerializer.Deserialize<BrokerRequest>((await reader.ReadLineAsync())!, LocalStore.Json)!.Command);
+                await writer.WriteLineAsync(JsonSerializer.Serialize(new BrokerResponse(true, "OK"), LocalStore.Json));
+            }
+        }
+        using var client = new BrokerClient(Temp.Folder());
+        var serving = Serve(2);
+        await client.SendAsync(new("tun"), default);
+        await serving;
+        // Nothing answers the pipe now, so connecting times out.
+        await Assert.ThrowsAnyAsync<Exception>(() => client.SendAsync(new("tun"), default));
+        serving = Serve(2);
+        await client.SendAsync(new("stop"), default);
+        Assert.Equal(["ping", "tun", "ping", "stop"], commands);
     }
 
     [Fact]

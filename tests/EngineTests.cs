@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using VellaRen.Broker;
 using VellaRen.Core;
 
 namespace VellaRen.Tests;
@@ -34,5 +36,15 @@ public class EngineTests
         var metrics = await new LinkTests().PingAsync(session.Port, default, [web.Url("/generate_204")]);
         Assert.True(session.Running);
         Assert.Equal((3, 3), (metrics.ProbesSent, metrics.ProbesReceived));
+
+        // The UDP loss probe asks a local DNS server through the proxy; it refuses every name, and
+        // each refusal answers its query.
+        var dnsPort = LocalHttp.FreePort();
+        using var dns = new SelectedDnsRelay([], null, dnsPort);
+        var udp = await LinkTests.UdpLossAsync(session.Port, default, IPAddress.Loopback, dnsPort, 5);
+        Assert.Equal((5, 5), (udp.Sent, udp.Received));
+        // Without a proxy to ask, the quality measurement still ends, with UDP reported unavailable.
+        var unavailable = await new LinkTests().QualityAsync(LocalHttp.FreePort(), metrics, default, speed: false);
+        Assert.Equal((0, "UDP measurement unavailable"), (unavailable.UdpSent, unavailable.UdpNote));
     }
 }

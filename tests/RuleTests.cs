@@ -30,6 +30,16 @@ public class RuleTests
     }
 
     [Fact]
+    public void TlsServerNameFallsBackToTheHostWhenSniIsEmpty()
+    {
+        var vmess = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"add\":\"vm.example\",\"port\":\"443\",\"id\":\"a\",\"tls\":\"tls\",\"sni\":\"\"}"));
+        string ServerName(string link) => System.Text.Json.Nodes.JsonNode.Parse(XrayConfig.Build(SubscriptionParser.ParseLine(link, "Sub1"), 1080))!
+            ["outbounds"]![0]!["streamSettings"]!["tlsSettings"]!["serverName"]!.ToString();
+        Assert.Equal("vm.example", ServerName(vmess));
+        Assert.Equal("vl.example", ServerName("vless://id@vl.example:443?security=tls&sni=#V"));
+    }
+
+    [Fact]
     public async Task SubscriptionKeepsSavedCopyOnNotModifiedAndOnUnsupportedResponse()
     {
         var responses = new Queue<Func<HttpRequestMessage, HttpResponseMessage>>();

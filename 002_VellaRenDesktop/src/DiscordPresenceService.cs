@@ -46,7 +46,8 @@ public sealed class DiscordPresenceService : IAsyncDisposable
         // A write fails only once the channel is completed, and then nothing would complete this
         // task, so it is finished here.
         if (!messages.Writer.TryWrite(new Message("flush", Completion: completion))) completion.TrySetResult();
-        return completion.Task;
+        // A flush queued behind stop is never read, so it also ends when the worker does.
+        return Task.WhenAny(completion.Task, worker);
     }
 
     private void SetStatus(string value)

@@ -71,6 +71,7 @@ public sealed class MainViewModel : Observable, IAsyncDisposable
             RebuildPage();
             SaveSettings();
             Changed(nameof(SelectedMethod));
+            Changed(nameof(ResultMethod));
         }
     }
     public ConnectionState State => manager.State;

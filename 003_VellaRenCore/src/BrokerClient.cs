@@ -130,9 +130,10 @@ public sealed class BrokerClient(string baseDir) : IBrokerClient
             var response = await SendToAsync(pipeName, request, 15000, ct);
             return response.Success ? response : throw new InvalidOperationException(response.Message);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException && !ct.IsCancellationRequested)
         {
-            // A broken pipe clears ready, so the next call pings again and may restart the helper.
+            // A broken pipe or a helper that no longer answers clears ready, so the next call
+            // pings again and may restart the helper.
             ready = false;
             throw;
         }

@@ -142,7 +142,8 @@ public sealed class ConnectionManager : IAsyncDisposable
 
     public Task ScanAllAsync(AppSettings settings, ConnectionMethod method, CancellationToken ct = default) => RunOperationAsync(async token =>
     {
-        if (active is not null) throw new InvalidOperationException("Disconnect before testing connections");
+        // Refused with a notice rather than an exception, which would stop the live connection.
+        if (active is not null) { Notice?.Invoke("Disconnect before testing connections"); return; }
         InitializeSelection(settings); SetState(ConnectionState.Scanning, "Testing connection options");
         await FindAsync(method, true, token);
         SetState(ConnectionState.Idle, "Full scan complete; choose an option from results");
@@ -321,7 +322,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     }
     public Task MeasureAsync(ScanResult result, AppSettings settings, CancellationToken ct) => RunOperationAsync(async token =>
     {
-        if (active is not null) throw new InvalidOperationException("Disconnect before testing another connection");
+        if (active is not null) { Notice?.Invoke("Disconnect before testing another connection"); return; }
         InitializeSelection(settings, preserveResults: true);
         SetState(ConnectionState.Scanning, "Measuring connection quality");
         Progress?.Invoke(new ScanProgress("Measuring quality", 0, 1, 0, false));

@@ -111,9 +111,10 @@ public sealed class LinkTests
 
     public async Task<LinkMetrics> QualityAsync(int? port, LinkMetrics initial, CancellationToken ct, bool speed = true, string? downloadUrl = null, string? uploadUrl = null)
     {
-        var probe = port is null
-            ? (0, 0, (double?)null)
-            : await UdpLossAsync(port.Value, ct);
+        // A proxy that refuses UDP or cannot be reached leaves UDP unmeasured, not the whole result.
+        (int, int, double?) probe = (0, 0, null);
+        try { if (port is not null) probe = await UdpLossAsync(port.Value, ct); }
+        catch (Exception e) when (e is SocketException or IOException) { }
         // Loss is only computed when some reply arrived; 20 sent and 18 received gives 10 %. UDP
         // jitter replaces HTTP jitter when present.
         var value = initial with { UdpSent = probe.Item1, UdpReceived = probe.Item2, PacketLossPercent = probe.Item2 is 0 ? null : 100.0 * (probe.Item1 - probe.Item2) / probe.Item1, JitterMs = probe.Item3 ?? initial.JitterMs, UdpNote = probe.Item2 is 0 ? "UDP measurement unavailable" : "UDP DNS probe sample" };
@@ -232,9 +233,9 @@ public sealed class LinkTests
             var id = (ushort)(1000 + index);
             var query = new List<byte>();
             // DNS header: the first two bytes are the id, flags 0x0100 ask for recursion, and
-            // there is one question. The four leading bytes are the SOCKS UDP header (RSV, FRAG,
-            // ATYP=IPv4).
-            query.AddRange(new byte[] { 0, 0, 0, 1, (byte)(id >> 8), (byte)id, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 });
+            // there is one question. The SOCKS UDP header (RSV, FRAG, ATYP=IPv4) goes in front of
+            // it with the packet below.
+            query.AddRange(new byte[] { (byte)(id >> 8), (byte)id, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 });
             foreach (var label in "one.one.one.one".Split('.')) { query.Add((byte)label.Length); query.AddRange(Encoding.ASCII.GetBytes(label)); }
             query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
             // The port is byte-swapped by hand because BitConverter writes little-endian on the

@@ -33,7 +33,7 @@ public static class XrayConfig
             // In vmess links, "path" also carries the gRPC service name, so the same value is
             // copied under both keys.
             q["serviceName"] = json["path"]?.ToString() ?? "";
-            sni = json["sni"]?.ToString() ?? (string.IsNullOrEmpty(q["host"]) ? host : q["host"]);
+            sni = json["sni"]?.ToString() is { Length: > 0 } given ? given : string.IsNullOrEmpty(q["host"]) ? host : q["host"];
             settings = new JsonObject { ["vnext"] = new JsonArray(new JsonObject {
                 ["address"] = connect, ["port"] = peerPort, ["users"] = new JsonArray(new JsonObject{
                     ["id"] = user, ["alterId"] = int.TryParse(json["aid"]?.ToString(), out var aid) ? aid : 0,
@@ -61,8 +61,8 @@ public static class XrayConfig
             // Trojan defaults to TLS when the link names no security. Other protocols default to
             // none.
             security = q.GetValueOrDefault("security", node.Protocol == "trojan" ? "tls" : "none");
-            // "sni" takes priority, then "peer", then the node host.
-            sni = q.GetValueOrDefault("sni", q.GetValueOrDefault("peer", host));
+            // A non-empty "sni" takes priority, then "peer", then the node host.
+            sni = q.GetValueOrDefault("sni") is { Length: > 0 } given ? given : q.GetValueOrDefault("peer", host);
             if (node.Protocol == "vless")
             {
                 var u = new JsonObject { ["id"] = user, ["encryption"] = q.GetValueOrDefault("encryption","none") };
