@@ -58,9 +58,7 @@ public class BrokerTests
     public async Task RelayForwardsListedNamesAndRefusesOthers()
     {
         using var upstream = new LocalHttp();
-        var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        probe.Dispose();
+        var port = LocalHttp.FreePort();
         using var relay = new SelectedDnsRelay(["discord.com"], new Uri(upstream.Url("/dns-query")), port);
         using var client = new UdpClient();
         async Task<byte[]> Ask(string name)
