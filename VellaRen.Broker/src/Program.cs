@@ -15,8 +15,8 @@ internal static class Program
 
         // The global mutex allows one broker per machine across sessions, and it is checked before
         // the service branch so a second service start also exits.
-        using var singleton = new Mutex(true, @"Global\VellaRen.Broker.Engine", out var broker);
-        if (!broker) return;
+        using var singleton = new Mutex(true, @"Global\VellaRen.Broker.Engine", out var createdNew);
+        if (!createdNew) return;
         if (args.Contains("--service"))
         {
             ServiceBase.Run(new BrokerService());
@@ -33,9 +33,9 @@ internal static class Program
         // or the process exits without running.
         if (ownerIndex < 0 || parentIndex < 0 || ownerIndex + 1 >= args.Length ||
             parentIndex + 1 >= args.Length ||
-            !int.TryParse(args[parentIndex + 1], out var owner)) return;
+            !int.TryParse(args[parentIndex + 1], out var parentId)) return;
 
-        using var runtime = new BrokerRuntime(args[ownerIndex + 1], owner);
+        using var runtime = new BrokerRuntime(args[ownerIndex + 1], parentId);
         runtime.RunAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
 }

@@ -16,8 +16,8 @@ internal sealed class ScopedDns(string runtimeDir) : IDisposable
         // Any rule left by an earlier run or crash is removed first, so a stale marker is never
         // overwritten and its rule never orphaned.
         Restore();
-        var ids = Services.Selected(serviceIds).SelectMany(s => s.Domains).Distinct().ToArray();
-        try { relay = new SelectedDnsRelay(ids); }
+        var domains = Services.Selected(serviceIds).SelectMany(s => s.Domains).Distinct().ToArray();
+        try { relay = new SelectedDnsRelay(domains); }
         catch (System.Net.Sockets.SocketException) { throw new InvalidOperationException("The local name resolver is already in use. Try Smart mode."); }
         var marker = new RuleMarker("VellaRen selected DNS " + Guid.NewGuid().ToString("N"));
         // The marker is written before the rule is added, so a crash after Add-DnsClientNrptRule
@@ -25,7 +25,7 @@ internal sealed class ScopedDns(string runtimeDir) : IDisposable
         File.WriteAllText(Marker, JsonSerializer.Serialize(marker));
         // Each domain yields both "example.com" and ".example.com" so the rule covers the name
         // itself and its subdomains; single quotes are doubled to stay inside PowerShell literals.
-        var namespaces = string.Join(',', ids.SelectMany(d => new[] { d, "." + d }).Select(d => "'" + d.Replace("'", "''") + "'"));
+        var namespaces = string.Join(',', domains.SelectMany(d => new[] { d, "." + d }).Select(d => "'" + d.Replace("'", "''") + "'"));
         var script = "$ErrorActionPreference='Stop'; " +
             $"$ns=@({namespaces}); " +
             "$existing=Get-DnsClientNrptRule; " +

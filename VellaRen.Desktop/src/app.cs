@@ -14,14 +14,14 @@ public partial class App : Application
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
         // Any of these flags marks a check run. Only the mutex name depends on it; each mode is
         // still dispatched below.
-        bool pipeGate = e.Args.Any(a =>
+        bool checkRun = e.Args.Any(a =>
             a is "--render-preview" or "--presence-check" or "--ui-regression" or
                  "--smoke" or "--live-check" or "--scan-check" or "--route-check" or
                  "--connection-regression" or "--mode-a-check");
         // Check modes add a fresh GUID to the mutex name so they never collide with a running
         // instance or with each other. Normal launches share one name, so a second launch finds it
         // owned and exits.
-        mutex = new(true, "Local\\VellaRen.Desktop" + (pipeGate ? ".Test." + Guid.NewGuid().ToString("N") : ""), out bool owned);
+        mutex = new(true, "Local\\VellaRen.Desktop" + (checkRun ? ".Test." + Guid.NewGuid().ToString("N") : ""), out bool owned);
         if (!owned)
         {
             MessageBox.Show("VellaRen is already open.");
