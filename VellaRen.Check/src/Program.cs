@@ -23,18 +23,15 @@ static async Task<int> Run(string[] args)
         if (args[0] == "--audit")
         {
             var dns = new Dictionary<string, string[]>();
-            string host;
-            foreach (var h in Services.Selected(ids).Select(s => new Uri(s.ProbeUrls[0]).Host).Append("www.cloudflare.com"))
+            foreach (var host in Services.Selected(ids).Select(s => new Uri(s.ProbeUrls[0]).Host).Append("www.cloudflare.com"))
             {
-                host = h;
                 try { dns[host] = (await System.Net.Dns.GetHostAddressesAsync(host, timeout.Token)).Select(a => a.ToString()).ToArray(); }
                 catch { dns[host] = []; }
             }
             string? directIpHash = null;
             var directSites = new Dictionary<string, int>();
-            foreach (var h in new[] { "www.google.com", "www.cloudflare.com" })
+            foreach (var host in new[] { "www.google.com", "www.cloudflare.com" })
             {
-                host = h;
                 try
                 {
                     using var client = new HttpClient(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(8) };

@@ -234,16 +234,16 @@ public sealed class ConnectionManager : IAsyncDisposable
             var batchNodes = chunk;
             if (batchNodes.Length == 0) continue;
             XrayBatch batch = null!;
-            int batchFailed = 0;
+            bool batchFailed = false;
             try { batch = await XrayBatch.StartAsync(batchNodes, baseDir, Path.Combine(store.Root, "runtime"), ct); }
             #pragma warning disable CA1031
             catch (OperationCanceledException) { throw; }
-            catch (Exception) { batchFailed = 1; }
+            catch (Exception) { batchFailed = true; }
             #pragma warning restore CA1031
             // Bisect the failed chunk: a chunk that passes validation is kept whole and only a
             // single node is rejected, so one bad config among 500 costs about log2(500) ≈ 9
             // validation rounds on its path instead of 500 serial runs.
-            if (batchFailed == 1)
+            if (batchFailed)
             {
                 // A malformed address, REALITY field, or TLS value must invalidate
                 // only the offending config. Never retry a large chunk serially:
@@ -273,7 +273,7 @@ public sealed class ConnectionManager : IAsyncDisposable
             // The batch owns one process serving every node on its own port, so it is disposed
             // only after all pings in the chunk have finished.
             using (batch)
-                await Parallel.ForEachAsync(batchNodes, new ParallelOptions { MaxDegreeOfParallelism = 16, CancellationToken = ct }, async (node, inner) =>
+                await Parallel.ForEachAsync(batchNodes, new ParallelOptions { MaxDegreeOfParallelism = ConnectionRules.InitialConcurrency, CancellationToken = ct }, async (node, inner) =>
                 {
                     var metrics = await links.InitialPingAsync(batch.Ports[node.Id], inner);
                     var location = prepared[node.Id].Location;
@@ -338,10 +338,10 @@ public sealed class ConnectionManager : IAsyncDisposable
         operation = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
         try {
             var done = 0;
-            Progress?.Invoke(new ScanProgress("Updating connections", 0, 8, 0, false));
+            Progress?.Invoke(new ScanProgress("Updating connections", 0, SubscriptionManager.Sources.Length, 0, false));
             // Progress assumes eight status events for a refresh, e.g. the third event reports 3
             // of 8, 37.5 percent.
-            void Advance(SubscriptionStatus status) { var value = Interlocked.Increment(ref done); this.Progress?.Invoke(new("Updating connections", value, 8, 100.0 * value / 8, false)); }
+            void Advance(SubscriptionStatus status) { var value = Interlocked.Increment(ref done); Progress?.Invoke(new("Updating connections", value, SubscriptionManager.Sources.Length, 100.0 * value / SubscriptionManager.Sources.Length, false)); }
             Subscriptions.Status += Advance;
             try { await Subscriptions.RefreshAsync(true, operation.Token); }
             finally { Subscriptions.Status -= Advance; }
@@ -349,7 +349,7 @@ public sealed class ConnectionManager : IAsyncDisposable
             // Server results that vanished from the refreshed lists are marked unavailable, except
             // the active one.
             foreach (var result in results.Values.Where(r => r.Method == ConnectionMethod.Method2 && r.Id != active?.Id && !current.Contains(r.Id)).ToArray()) Emit(result with { Error = "No longer available" });
-            Progress?.Invoke(new ScanProgress("Updated", 8, 8, 100, true));
+            Progress?.Invoke(new ScanProgress("Updated", SubscriptionManager.Sources.Length, SubscriptionManager.Sources.Length, 100, true));
             return current.Count;
         } finally { operation.Dispose(); operation = null; operationGate.Release(); }
     }

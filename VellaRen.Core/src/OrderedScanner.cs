@@ -63,7 +63,7 @@ public sealed class OrderedScanner
             // Moves on to the next source only after every wave of this source has failed.
             progress(new ScanProgress(sourceStage + " · No matching connections", nodes.Length, nodes.Length, 100, false));
         }
-        progress(new ScanProgress("Finished · No matching connections", 8, 8, 100, true));
+        progress(new ScanProgress("Finished · No matching connections", SubscriptionManager.Sources.Length, SubscriptionManager.Sources.Length, 100, true));
         return null;
     }
 }

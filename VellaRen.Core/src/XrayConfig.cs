@@ -12,7 +12,7 @@ public static class XrayConfig
     {
         if (!node.Supported)
             throw new ArgumentException(node.UnsupportedReason);
-        var root = new JsonObject { ["tag"] = "proxy", ["protocol"] = node.Protocol == "ss" ? "shadowsocks" : node.Protocol };
+        var outbound = new JsonObject { ["tag"] = "proxy", ["protocol"] = node.Protocol == "ss" ? "shadowsocks" : node.Protocol };
         Dictionary<string, string> q = new();
         string user = "";
         string type = "tcp";
@@ -20,7 +20,6 @@ public static class XrayConfig
         string sni = node.Host;
         string host = node.Host;
         string connect = node.ConnectAddress ?? host;
-        int peerPort = node.Port;
         JsonObject settings;
         if (node.Protocol == "vmess")
         {
@@ -35,7 +34,7 @@ public static class XrayConfig
             q["serviceName"] = json["path"]?.ToString() ?? "";
             sni = json["sni"]?.ToString() is { Length: > 0 } given ? given : string.IsNullOrEmpty(q["host"]) ? host : q["host"];
             settings = new JsonObject { ["vnext"] = new JsonArray(new JsonObject {
-                ["address"] = connect, ["port"] = peerPort, ["users"] = new JsonArray(new JsonObject{
+                ["address"] = connect, ["port"] = node.Port, ["users"] = new JsonArray(new JsonObject{
                     ["id"] = user, ["alterId"] = int.TryParse(json["aid"]?.ToString(), out var aid) ? aid : 0,
                     ["security"] = json["scy"]?.ToString() ?? "auto"})}) };
         }
@@ -81,7 +80,7 @@ public static class XrayConfig
                     ["address"] = connect, ["port"] = node.Port, ["password"] = user
                 }) };
         }
-        root["settings"] = settings;
+        outbound["settings"] = settings;
         // Catches an empty security value, such as "security=" in a query or an empty vmess "tls"
         // field, and applies the same per-protocol default.
         if (string.IsNullOrWhiteSpace(security)) security = node.Protocol == "trojan" ? "tls" : "none";
@@ -128,14 +127,14 @@ public static class XrayConfig
                 ["fingerprint"]=q.GetValueOrDefault("fp","chrome"), ["publicKey"]=q.GetValueOrDefault("pbk",""),
                 ["shortId"]=q.GetValueOrDefault("sid",""), ["spiderX"]=q.GetValueOrDefault("spx","/") };
         else if (security != "none") throw new NotSupportedException("Unsupported stream security");
-        root["streamSettings"] = stream;
+        outbound["streamSettings"] = stream;
         var config = new JsonObject
         {
             ["log"] = new JsonObject { ["loglevel"] = "none" },
             ["inbounds"] = new JsonArray(new JsonObject {
                 ["tag"]="local", ["listen"]="127.0.0.1", ["port"]=port, ["protocol"]="socks",
                 ["settings"] = new JsonObject { ["auth"]="noauth", ["udp"]=true, ["ip"]="127.0.0.1" } }),
-            ["outbounds"] = new JsonArray(root)
+            ["outbounds"] = new JsonArray(outbound)
         };
         // Serialized with the shared LocalStore.Json options.
         return config.ToJsonString(LocalStore.Json);
