@@ -49,7 +49,7 @@ public static class ConnectionRules
     /// </summary>
     public static TimeSpan RetryDelay(int failedCycles)=>TimeSpan.FromSeconds(failedCycles switch{<=0=>30,1=>60,2=>120,_=>300});
     public static IEnumerable<ScanResult> RecoveryCandidates(IEnumerable<ScanResult> results,QualityPolicy quality,
-        ISet<string> attempted,string lockedCountry)=>
+        ISet<string> attempted,string? lockedCountry)=>
         Ranking.Order(results.Where(r=>!attempted.Contains(r.Id)&&Accepts(r,quality,lockedCountry)));
 }
 

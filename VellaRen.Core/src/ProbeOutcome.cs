@@ -5,5 +5,5 @@ namespace VellaRen.Core;
 /// are kept.
 /// </summary>
 public sealed record ProbeOutcome(
-    string ServiceId, bool Success, double LatencyMs, int Passed, int Total, string Error,
+    string ServiceId, bool Success, double LatencyMs, int Passed, int Total, string? Error,
     double[]? Samples = null);
