@@ -112,12 +112,12 @@ public sealed class LinkTests
     public async Task<LinkMetrics> QualityAsync(int? port, LinkMetrics initial, CancellationToken ct, bool speed = true, string? downloadUrl = null, string? uploadUrl = null)
     {
         // A proxy that refuses UDP or cannot be reached leaves UDP unmeasured, not the whole result.
-        (int, int, double?) probe = (0, 0, null);
+        (int Sent, int Received, double? Jitter) probe = (0, 0, null);
         try { if (port is not null) probe = await UdpLossAsync(port.Value, ct); }
         catch (Exception e) when (e is SocketException or IOException) { }
         // Loss is only computed when some reply arrived; 20 sent and 18 received gives 10 %. UDP
         // jitter replaces HTTP jitter when present.
-        var value = initial with { UdpSent = probe.Item1, UdpReceived = probe.Item2, PacketLossPercent = probe.Item2 is 0 ? null : 100.0 * (probe.Item1 - probe.Item2) / probe.Item1, JitterMs = probe.Item3 ?? initial.JitterMs, UdpNote = probe.Item2 is 0 ? "UDP measurement unavailable" : "UDP DNS probe sample" };
+        var value = initial with { UdpSent = probe.Sent, UdpReceived = probe.Received, PacketLossPercent = probe.Received is 0 ? null : 100.0 * (probe.Sent - probe.Received) / probe.Sent, JitterMs = probe.Jitter ?? initial.JitterMs, UdpNote = probe.Received is 0 ? "UDP measurement unavailable" : "UDP DNS probe sample" };
         if (!speed) return value;
         using var client = Client(port);
         string? note = null; double? down = null, up = null;
