@@ -35,5 +35,5 @@ public static class Localizer
 
     public static string Message(string raw) => Messages.GetValueOrDefault(raw, raw);
 
-    public static string Failure(string error) => Messages.GetValueOrDefault(error, error);
+    public static string Failure(string error) => Message(error);
 }
