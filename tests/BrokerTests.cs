@@ -8,6 +8,12 @@ using VellaRen.Core;
 
 namespace VellaRen.Tests;
 
+// Runs apart from the other tests: the client allows the helper's first ping only 400 ms, which a
+// busy test host can overrun.
+[CollectionDefinition(nameof(BrokerTests), DisableParallelization = true)]
+public class BrokerTestsCollection;
+
+[Collection(nameof(BrokerTests))]
 public class BrokerTests
 {
     [Fact]
