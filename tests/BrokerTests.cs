@@ -36,19 +36,37 @@ public class BrokerTests
     public async Task ClientPingsAgainAfterTheHelperStopsAnswering()
     {
         var commands = new List<string>();
-        // Plays the helper for the given number of requests, then goes away.
+        NamedPipeServerStream Listen() => new("VellaRen.Broker.v1", PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        // Plays the helper for the given number of requests, then goes away. Like the helper, it
+        // listens again as soon as a request arrives, so the client's next request finds the pipe open.
         async Task Serve(int requests)
         {
+            NamedPipeServerStream? next = Listen();
             for (var i = 0; i < requests; i++)
             {
-                using var pipe = new NamedPipeServerStream("VellaRen.Broker.v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using var pipe = next!;
                 await pipe.WaitForConnectionAsync();
+                next = i + 1 < requests ? Listen() : null;
                 using var reader = new StreamReader(pipe, leaveOpen: true);
                 using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
                 commands.Add(JsonSerializer.Deserialize<BrokerRequest>((await reader.ReadLineAsync())!, LocalStore.Json)!.Command);
                 await writer.WriteLineAsync(JsonSerializer.Serialize(new BrokerResponse(true, "OK"), LocalStore.Json));
             }
         }
+        // One exchange outside the client readies the pipe and JSON code on both sides, so the
+        // client's 400 ms first ping does not also pay for their cold start.
+        var warming = Serve(1);
+        using (var pipe = new NamedPipeClientStream(".", "VellaRen.Broker.v1", PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await pipe.ConnectAsync();
+            using var reader = new StreamReader(pipe, leaveOpen: true);
+            using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+            await writer.WriteLineAsync(JsonSerializer.Serialize(new BrokerRequest("ping")));
+            JsonSerializer.Deserialize<BrokerResponse>((await reader.ReadLineAsync())!, LocalStore.Json);
+        }
+        await warming;
+        commands.Clear();
         using var client = new BrokerClient(Temp.Folder());
         var serving = Serve(2);
         await client.SendAsync(new("tun"), default);
